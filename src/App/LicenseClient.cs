@@ -9,6 +9,9 @@ using BrasaRia.Licensing;
 
 namespace BrasaRia.App;
 
+/// <summary>Whether the app may run, and if not, why.</summary>
+public enum LicenseState { Licensed, NeedsActivation, Expired }
+
 /// <summary>What the license check concluded when the app started.</summary>
 /// <param name="State">Whether the app may run.</param>
 /// <param name="Message">What to show the user. Null when everything is fine and nothing needs saying.</param>
