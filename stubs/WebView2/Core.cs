@@ -135,9 +135,12 @@ public class CoreWebView2
 
     public void PostWebMessageAsJson(string webMessageAsJson) => PostedToPage.Add(webMessageAsJson);
 
-    /// <summary>What window.chrome.webview.postMessage does on the current page.</summary>
-    public void PostWebMessageFromPage(string webMessageAsJson) =>
-        WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = Source, WebMessageAsJson = webMessageAsJson });
+    /// <summary>
+    /// What window.chrome.webview.postMessage does on the current page, or, given a source, in a
+    /// frame of that document.
+    /// </summary>
+    public void PostWebMessageFromPage(string webMessageAsJson, string? source = null) =>
+        WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = source ?? Source, WebMessageAsJson = webMessageAsJson });
 
     /// <summary>What a target="_blank" link or window.open does; true when the host handled it.</summary>
     public bool RequestNewWindow(string uri)

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -131,4 +133,52 @@ internal static class Ui
         for (int i = 0; i < 500 && !condition(); i++) await Task.Delay(20);
         Assert.True(condition(), "The expected state was never reached.");
     }
+}
+
+/// <summary>MainForm as Program opens it, with the WebView2 stand-in playing its pages.</summary>
+internal sealed class AppWindow : IDisposable
+{
+    public const string Origin = "https://app.brasaria.example/";
+    public const string ActivatePage = Origin + "app/activate.html";
+
+    public MainForm Form { get; }
+    public CoreWebView2 Web => Form.Controls.OfType<WebView2>().Single().CoreWebView2;
+
+    private AppWindow(LicenseClient license) => Form = new MainForm(license);
+
+    /// <summary>Shows the form and lets the activation page report ready, as it does on load.</summary>
+    public static async Task<AppWindow> OpenAsync(LicenseClient license)
+    {
+        var window = new AppWindow(license);
+        window.Form.Show();
+        await Ui.Until(() => window.Form.Controls.OfType<WebView2>().Single().CoreWebView2?.Source == ActivatePage);
+        window.Post(new { type = "activatePageReady" });
+        return window;
+    }
+
+    /// <summary>A window whose startup check passed online, on the calculators.</summary>
+    public static async Task<AppWindow> LicensedAsync(TestServer server)
+    {
+        var license = Fixtures.Client(server.Url, Fixtures.TempDir());
+        Assert.True((await license.ActivateAsync(Fixtures.Code)).IsLicensed);
+        var window = await OpenAsync(license);
+        await Ui.Until(() => window.Web.Source == Origin);
+        return window;
+    }
+
+    public void Post(object message, string? source = null) =>
+        Web.PostWebMessageFromPage(JsonSerializer.Serialize(message), source);
+
+    /// <summary>Posts as the page and waits for the host's next message of the given type.</summary>
+    public async Task<JsonElement> AskAsync(object message, string replyType)
+    {
+        Web.PostedToPage.Clear();
+        Post(message);
+        JsonElement? reply = null;
+        await Ui.Until(() => (reply = Web.PostedToPage.Select(m => JsonDocument.Parse(m).RootElement)
+            .Cast<JsonElement?>().FirstOrDefault(m => m!.Value.GetProperty("type").GetString() == replyType)) != null);
+        return reply!.Value;
+    }
+
+    public void Dispose() => Form.Dispose();
 }
