@@ -127,6 +127,20 @@ internal static class Ui
         done.Task.GetAwaiter().GetResult();
     }
 
+    /// <summary>
+    /// Waits for the modal dialog with this title (Mono's file dialogs and message boxes are forms
+    /// of this process) and answers it: a path to choose, or none to cancel.
+    /// </summary>
+    public static async Task Answer(string title, string? path, DialogResult result = DialogResult.OK)
+    {
+        Form? dialog = null;
+        await Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && f.Text == title)) != null);
+        if (path == null) { dialog!.DialogResult = result; return; }
+        // The file name box is the second combo box, after the file type.
+        Fixtures.All(dialog!).OfType<ComboBox>().ElementAt(1).Text = path;
+        Fixtures.All(dialog!).OfType<Button>().Single(b => b.Text is "Save" or "Open").PerformClick();
+    }
+
     /// <summary>Lets the message loop run until the condition holds, for at most ten seconds.</summary>
     public static async Task Until(Func<bool> condition)
     {

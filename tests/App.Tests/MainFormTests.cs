@@ -88,6 +88,8 @@ public class MainFormTests
             }
             window.Web.Navigate(AppWindow.Origin + "app/theme.css");
             Assert.Equal(Resource("ui/theme.css"), window.Web.DocumentText);
+            window.Web.Navigate(AppWindow.Origin + "app/shell.js");
+            Assert.Equal(Resource("ui/shell.js"), window.Web.DocumentText);
             window.Web.Navigate(AppWindow.Origin + "calculator.html");
             Assert.Equal(404, window.Web.DocumentStatusCode);
         }
