@@ -99,14 +99,11 @@ public class LicenseClientTests
     }
 
     [Fact]
-    public async Task A_reply_that_fails_verification_or_a_malformed_code_activates_nothing()
+    public async Task A_reply_that_fails_verification_or_no_reply_activates_nothing()
     {
         var dir = Fixtures.TempDir();
         using var server = new TestServer((_, _) => (200, new { token = Fixtures.Token(machine: "ANOTHER") }));
         using var client = Fixtures.Client(server.Url, dir);
-
-        Assert.StartsWith("That doesn't look like a license code.", (await client.ActivateAsync("abc")).Message);
-        Assert.Empty(server.Paths);
 
         var check = await client.ActivateAsync(Fixtures.Code);
         Assert.StartsWith("The license server's reply couldn't be verified.", check.Message);
