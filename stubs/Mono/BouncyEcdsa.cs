@@ -74,13 +74,16 @@ public sealed class BouncyEcdsa : System.Security.Cryptography.ECDsa
 
     protected override byte[] HashData(byte[] data, int offset, int count, HashAlgorithmName hashAlgorithm)
     {
-        using var hash = HashAlgorithm.Create(hashAlgorithm.Name!) ?? throw new CryptographicException("Unknown hash " + hashAlgorithm.Name);
+        using var hash = Hash(hashAlgorithm);
         return hash.ComputeHash(data, offset, count);
     }
 
     protected override byte[] HashData(Stream data, HashAlgorithmName hashAlgorithm)
     {
-        using var hash = HashAlgorithm.Create(hashAlgorithm.Name!) ?? throw new CryptographicException("Unknown hash " + hashAlgorithm.Name);
+        using var hash = Hash(hashAlgorithm);
         return hash.ComputeHash(data);
     }
+
+    private static HashAlgorithm Hash(HashAlgorithmName name) =>
+        HashAlgorithm.Create(name.Name!) ?? throw new CryptographicException("Unknown hash " + name.Name);
 }
