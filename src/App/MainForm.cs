@@ -432,7 +432,8 @@ internal sealed class MainForm : Form
                     Post(new { type = "reply", id, ok = true, path = dlg.FileName });
                     if (MessageBox.Show(this, "PDF saved:\n" + dlg.FileName + "\n\nOpen it now?",
                             Text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                        Process.Start(new ProcessStartInfo(dlg.FileName) { UseShellExecute = true });
+                        // The PDF is saved and already reported; without a viewer it just stays closed.
+                        try { Process.Start(new ProcessStartInfo(dlg.FileName) { UseShellExecute = true }); } catch { }
                     break;
                 }
             }

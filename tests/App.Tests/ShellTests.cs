@@ -104,9 +104,12 @@ public class ShellTests
         var pdf = Path.Combine(Fixtures.TempDir(), "page.pdf");
 
         var answering = Ui.Answer("Save as PDF", pdf);
-        var offer = answering.ContinueWith(_ => Ui.Answer("Ask A Bookkeeper", null, DialogResult.No), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
+        var offer = answering.ContinueWith(_ => Ui.Answer("Ask A Bookkeeper", null, DialogResult.Yes), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
         var saved = await Request(window, "pdf.save", new { filename = "Diagnostic Calculator" });
         await offer;
+        // With no PDF viewer to open it, the saved PDF still gets its one reply.
+        await Ui.Until(() => !Application.OpenForms.Cast<Form>().Any(f => f.Modal && f.Visible));
+        Assert.Single(window.Web.PostedToPage);
         Assert.Equal(pdf, saved.GetProperty("path").GetString());
         var text = File.ReadAllText(pdf);
         Assert.StartsWith("%PDF-", text);
