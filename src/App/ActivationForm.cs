@@ -132,7 +132,7 @@ internal sealed class ActivationForm : Form
         Shown += (_, _) => { _code.Focus(); _code.SelectAll(); };
     }
 
-    private async System.Threading.Tasks.Task ActivateAsync()
+    private async Task ActivateAsync()
     {
         if (string.IsNullOrWhiteSpace(_code.Text))
         {

@@ -374,7 +374,7 @@ internal sealed class MainForm : Form
                     var tmp = DataFile + ".tmp";
                     // Written to a temporary file first and moved over the real one, so a failed
                     // write leaves the last good data file in place.
-                    await File.WriteAllTextAsync(tmp, d.GetRawText(), new System.Text.UTF8Encoding(false));
+                    await File.WriteAllTextAsync(tmp, d.GetRawText(), new UTF8Encoding(false));
                     File.Move(tmp, DataFile, overwrite: true);
                     Post(new { type = "reply", id, ok = true });
                     break;
@@ -389,7 +389,7 @@ internal sealed class MainForm : Form
                         OverwritePrompt = true,
                     };
                     if (dlg.ShowDialog(this) != DialogResult.OK) { Post(new { type = "reply", id, ok = true, cancelled = true }); break; }
-                    await File.WriteAllTextAsync(dlg.FileName, StringProp(msg, "content"), new System.Text.UTF8Encoding(false));
+                    await File.WriteAllTextAsync(dlg.FileName, StringProp(msg, "content"), new UTF8Encoding(false));
                     Post(new { type = "reply", id, ok = true, path = dlg.FileName });
                     break;
                 }
