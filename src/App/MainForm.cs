@@ -15,7 +15,7 @@ internal sealed class MainForm : Form
 {
     // The app is served from a virtual https:// origin.
     private const string Origin = "https://app.brasaria.example/";
-    private const string ActivatePage = "https://app.brasaria.example/app/activate.html";
+    private const string ActivatePage = Origin + "app/activate.html";
 
     // Locations for the tool's own data files, outside the installation folder.
     private static readonly string DataDir = Path.Combine(
